@@ -9,7 +9,6 @@ using System.Text;
 using Torvoza.Kingshop.Api.Common;
 using Torvoza.Kingshop.Api.Interface;
 using Torvoza.Kingshop.Dal;
-using Torvoza.Kingshop.NewDal;
 using Torvoza.Kingshop.Entity;
 using Torvoza.Kingshop.Entity.Yunji;
 using System.Security.Cryptography;
@@ -61,7 +60,7 @@ namespace Torvoza.Kingshop.Api.Yunji
                 // for the lifetime of this instance.
                 if (_apiInfo == null)
                 {
-                    _apiInfo = new Common().GetApiInfo(KSCustomer_ID);
+                    _apiInfo = new Common.Common().GetApiInfo(KSCustomer_ID);
                 }
                 return _apiInfo;
             }

@@ -7,16 +7,10 @@ using Torvoza.Kingshop.Api.Common;
 using System.Data;
 using Torvoza.Kingshop.Dal;
 using Torvoza.Kingshop.Entity;
-using Torvoza.Kingshop.Dal.StockSync;
-using Torvoza.Kingshop.Dal.OnlineGoods;
-using Torvoza.Kingshop.Dal.StockLog;
 
 using Torvoza.Core;
-using Torvoza.Kingshop.Dal.KSCustomer;
 using Torvoza.Common.Dal;
 
-using Torvoza.Kingshop.Dal.RetailOrderProcess;
-using Torvoza.Kingshop.Dal.RetailOrder;
 namespace Torvoza.Kingshop.Api.Yunji
 {
   /// <summary>
