@@ -1,0 +1,97 @@
+using System;
+using System.Data;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Torvoza.Kingshop.Api.Interface;
+using Torvoza.Kingshop.Api.Yunji;
+using Torvoza.Kingshop.Dal;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+[assembly: TestCaseOrderer("Yunji.Tests.ByName", "Yunji.Tests")]
+
+namespace Yunji.Tests
+{
+    /// <summary>
+    /// Starts the built Yunji stand-in on a free loopback port with tests/shop.json, points the default proxy at it
+    /// (the clients' fixed phone-decoding address) and fills the host stand-in with tests/kingshop.json.
+    /// </summary>
+    public class YunjiFixture : IDisposable
+    {
+        public const string Shop = "T01";
+        private readonly Process server;
+
+        public YunjiFixture()
+        {
+            string root = AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(Path.Combine(root, "Yunji.sln"))) root = Path.GetDirectoryName(root.TrimEnd('/'));
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+
+            var start = new ProcessStartInfo("dotnet", string.Format("\"{0}\" --urls http://127.0.0.1:{1} \"{2}\"",
+                Path.Combine(root, "stubs/YunjiServer/bin/Debug/net10.0/YunjiServer.dll"), port, Path.Combine(root, "tests/shop.json"))) { UseShellExecute = false };
+            start.EnvironmentVariables["Logging__LogLevel__Default"] = "Warning";
+            server = Process.Start(start);
+            for (int i = 0; ; i++)
+            {
+                try { using (new TcpClient("127.0.0.1", port)) break; }
+                catch (SocketException) when (i < 150) { Thread.Sleep(200); }
+            }
+
+            WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + port);
+            HostData.Data = JsonConvert.DeserializeObject<DataSet>(File.ReadAllText(Path.Combine(root, "tests/kingshop.json")).Replace("{port}", port.ToString()));
+        }
+
+        public ApiInfo Info { get { return new Torvoza.Kingshop.Api.Common.Common().GetApiInfo(Shop); } }
+
+        public IApiClient Client(bool v3)
+        {
+            return v3 ? (IApiClient)new ApiClient_V3(Info) : new ApiClient(Info);
+        }
+
+        /// <summary>The result part of a gateway answer: the top level in V2, "data" in V3.</summary>
+        public static JToken Result(string answer, bool v3)
+        {
+            JObject json = JObject.Parse(answer);
+            Assert.Equal("success", (string)json["flag"]);
+            return v3 ? json["data"] : json;
+        }
+
+        public static DataRow Stored(string table, string column, string value)
+        {
+            return HostData.Rows(table).Single(r => HostData.Is(r, column, value));
+        }
+
+        public static string DownloadOrders(bool v3, string eOrderID)
+        {
+            BaseOrder order = v3 ? (BaseOrder)new Order_V3() : new Order();
+            order.KSCustomer_ID = Shop;
+            order.Download(null, null, null);
+            return Stored("KS2_RetailOrder", "EOrderID", eOrderID)["RetailOrderID"].ToString();
+        }
+
+        public void SetAppKey(string appKey)
+        {
+            Stored("KS2_Customer", "KSCustomer_ID", Shop)["AppKey"] = appKey;
+        }
+
+        public void Dispose()
+        {
+            server.Kill();
+            server.WaitForExit();
+        }
+    }
+
+    [CollectionDefinition("Yunji")]
+    public class YunjiCollection : ICollectionFixture<YunjiFixture>
+    {
+    }
+}
