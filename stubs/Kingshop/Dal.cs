@@ -46,6 +46,13 @@ namespace Torvoza.Kingshop.Dal
             return Data.Tables[name];
         }
 
+        public static DataSet Set(params DataTable[] tables)
+        {
+            DataSet ds = new DataSet();
+            ds.Tables.AddRange(tables);
+            return ds;
+        }
+
         public static IEnumerable<DataRow> Rows(string name)
         {
             DataTable table = Data.Tables[name];
@@ -237,10 +244,8 @@ namespace Torvoza.Kingshop.Dal
     {
         public DataSet GetStockScaleOptionsByKSCustomer_ID(string KSCustomer_ID)
         {
-            DataSet ds = new DataSet();
-            ds.Tables.Add(HostData.Select("KS2_StockScale", r => HostData.Is(r, "KSCustomer_ID", KSCustomer_ID)));
-            ds.Tables.Add(HostData.Select("KS2_StockSyncOptions", r => HostData.Is(r, "KSCustomer_ID", KSCustomer_ID)));
-            return ds;
+            return HostData.Set(HostData.Select("KS2_StockScale", r => HostData.Is(r, "KSCustomer_ID", KSCustomer_ID)),
+                HostData.Select("KS2_StockSyncOptions", r => HostData.Is(r, "KSCustomer_ID", KSCustomer_ID)));
         }
 
         /// <summary>The shop's online goods (only dtBarcode's barcodes when it is given), each with its local stock as Quantity.</summary>
@@ -252,9 +257,7 @@ namespace Torvoza.Kingshop.Dal
             List<DataRow> stock = HostData.Rows("KS2_Stock").Where(r => HostData.Is(r, "KSCustomer_ID", KSCustomer_ID)).ToList();
             foreach (DataRow row in goods.Rows)
                 row["Quantity"] = stock.Where(r => HostData.Is(r, "Barcode", ConvertService.ConvertToString(row["Barcode"]))).Sum(r => ConvertService.ConvertToInt(r["Quantity"]));
-            DataSet ds = new DataSet();
-            ds.Tables.Add(goods);
-            return ds;
+            return HostData.Set(goods);
         }
     }
 
@@ -270,9 +273,7 @@ namespace Torvoza.Kingshop.Dal
     {
         public DataSet OtherSelectDeliveryByID(string RetailOrderID, string EOrderID)
         {
-            DataSet ds = new DataSet();
-            ds.Tables.Add(HostData.Select("KS2_RetailOrder", r => HostData.Is(r, "RetailOrderID", RetailOrderID) && HostData.Is(r, "EOrderID", EOrderID)));
-            return ds;
+            return HostData.Set(HostData.Select("KS2_RetailOrder", r => HostData.Is(r, "RetailOrderID", RetailOrderID) && HostData.Is(r, "EOrderID", EOrderID)));
         }
     }
 
@@ -280,9 +281,7 @@ namespace Torvoza.Kingshop.Dal
     {
         public DataSet GetGoodsByRetailOrderIDAndEOrderID(string RetailOrderID, string EOrderID, bool isForceDeliver)
         {
-            DataSet ds = new DataSet();
-            ds.Tables.Add(HostData.Select("KS2_RetailOrderGoods", r => HostData.Is(r, "RetailOrderID", RetailOrderID) && HostData.Is(r, "EOrderID", EOrderID)));
-            return ds;
+            return HostData.Set(HostData.Select("KS2_RetailOrderGoods", r => HostData.Is(r, "RetailOrderID", RetailOrderID) && HostData.Is(r, "EOrderID", EOrderID)));
         }
 
         public void InsertOrderStatusUploadLogAsync(string EOrderID, bool isSuccess, string request, string result)
@@ -295,10 +294,8 @@ namespace Torvoza.Kingshop.Dal
     {
         public DataSet SelectByID(string LogisticsID)
         {
-            DataSet ds = new DataSet();
-            ds.Tables.Add(HostData.Select("KS2_Logistics", r => HostData.Is(r, "LogisticsID", LogisticsID)));
-            ds.Tables.Add(HostData.Select("KS2_LogisticsPlatform", r => HostData.Is(r, "LogisticsID", LogisticsID)));
-            return ds;
+            return HostData.Set(HostData.Select("KS2_Logistics", r => HostData.Is(r, "LogisticsID", LogisticsID)),
+                HostData.Select("KS2_LogisticsPlatform", r => HostData.Is(r, "LogisticsID", LogisticsID)));
         }
     }
 }
