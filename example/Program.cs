@@ -24,7 +24,9 @@ namespace Example
             HostData.Load(dataFile);
             try
             {
-                IApiClient client = ApiFactory.CreateApiClient(new Torvoza.Kingshop.Api.Common.Common().GetApiInfo(id));
+                ApiInfo info = new Torvoza.Kingshop.Api.Common.Common().GetApiInfo(id);
+                if (info == null) throw new ArgumentException("no such shop: " + id);
+                IApiClient client = ApiFactory.CreateApiClient(info);
                 bool v3 = client is ApiClient_V3;
                 Console.WriteLine(v3 ? "Yunji V3" : "Yunji V2");
                 switch (args[1])
