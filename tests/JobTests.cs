@@ -8,8 +8,6 @@ using Torvoza.Kingshop.Api.Interface;
 using Torvoza.Kingshop.Api.Yunji;
 using Torvoza.Kingshop.Dal;
 using Xunit;
-using Xunit.Abstractions;
-using Xunit.Sdk;
 
 namespace Yunji.Tests
 {
@@ -108,15 +106,6 @@ namespace Yunji.Tests
             string token = (string)Newtonsoft.Json.Linq.JObject.Parse(client.GetToken())["data"]["token"];
 
             Assert.Equal("13912345678", client.GetDecodePhone(token, JsonConvert.SerializeObject(new { orderNo = "8f3a21c0" })));
-        }
-    }
-
-    /// <summary>Runs a class's tests in the order of their names, as they share the stand-ins' state.</summary>
-    public class ByName : ITestCaseOrderer
-    {
-        public IEnumerable<TTestCase> OrderTestCases<TTestCase>(IEnumerable<TTestCase> testCases) where TTestCase : ITestCase
-        {
-            return testCases.OrderBy(t => t.DisplayName, StringComparer.Ordinal);
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
 using System.Diagnostics;
 using System.IO;
@@ -12,6 +13,8 @@ using Torvoza.Kingshop.Api.Interface;
 using Torvoza.Kingshop.Api.Yunji;
 using Torvoza.Kingshop.Dal;
 using Xunit;
+using Xunit.Abstractions;
+using Xunit.Sdk;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 [assembly: TestCaseOrderer("Yunji.Tests.ByName", "Yunji.Tests")]
@@ -87,6 +90,15 @@ namespace Yunji.Tests
         {
             server.Kill();
             server.WaitForExit();
+        }
+    }
+
+    /// <summary>Runs a class's tests in the order of their names, as they share the stand-ins' state.</summary>
+    public class ByName : ITestCaseOrderer
+    {
+        public IEnumerable<TTestCase> OrderTestCases<TTestCase>(IEnumerable<TTestCase> testCases) where TTestCase : ITestCase
+        {
+            return testCases.OrderBy(t => t.DisplayName, StringComparer.Ordinal);
         }
     }
 
