@@ -47,7 +47,7 @@ namespace Yunji.Tests
         public void UpLoadStock_UploadsLocalStockLessOccupancyAndRelists(bool v3)
         {
             IApiClient client = yunji.Client(v3);
-            Assert.Equal(1, (v3 ? (IGoods)new Goods_V3(YunjiFixture.Shop) : new Goods(YunjiFixture.Shop)).DownLoadGoods(null, null).Code);
+            Assert.Equal(1, YunjiFixture.NewGoods(v3).DownLoadGoods(null, null).Code);
             client.UpdateGoodsStatus("50001", "down");
             int logged = HostData.Rows("KS2_StockLog").Count();
 
@@ -72,7 +72,7 @@ namespace Yunji.Tests
             IApiClient client = yunji.Client(v3);
             client.UpdateSkuStock("50001", "VS-1", 7);
 
-            Assert.Equal(1, (v3 ? (IGoods)new Goods_V3(YunjiFixture.Shop) : new Goods(YunjiFixture.Shop)).DownLoadGoods(null, null).Code);
+            Assert.Equal(1, YunjiFixture.NewGoods(v3).DownLoadGoods(null, null).Code);
 
             DataRow sku = YunjiFixture.Stored("KS2_OnlineGoods", "WebBarcodeNum", "VS-1");
             Assert.Equal(new object[] { YunjiFixture.Shop, "6901000000011", "50001", 7 }, new[] { sku["KSCustomer_ID"], sku["Barcode"], sku["WebGoodsNum"], sku["WebQuantity"] });
@@ -87,7 +87,7 @@ namespace Yunji.Tests
         public void DeliverySend_ShipsTheLinesAndMarksTheOrder(bool v3, string eOrderID)
         {
             string retailOrderID = YunjiFixture.DownloadOrders(v3, eOrderID);
-            IDelivery delivery = v3 ? (IDelivery)new Delivery_V3(YunjiFixture.Shop) : new Delivery(YunjiFixture.Shop);
+            IDelivery delivery = YunjiFixture.NewDelivery(v3);
 
             ApiResult result = delivery.DeliverySend(new DeliveryInfo { RetailOrderID = retailOrderID, EOrderID = eOrderID, LogisticsID = "SF", ExpressNo = "SF100" }, false);
 
@@ -103,7 +103,7 @@ namespace Yunji.Tests
         public void GetDecodePhone_ReturnsTheNumber(bool v3)
         {
             IApiClient client = yunji.Client(v3);
-            string token = (string)Newtonsoft.Json.Linq.JObject.Parse(client.GetToken())["data"]["token"];
+            string token = YunjiFixture.Token(client);
 
             Assert.Equal("13912345678", client.GetDecodePhone(token, JsonConvert.SerializeObject(new { orderNo = "8f3a21c0" })));
         }

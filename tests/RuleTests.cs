@@ -23,8 +23,7 @@ namespace Yunji.Tests
         [Theory, InlineData(false), InlineData(true)]
         public void Download_WithAWrongAppKey_ThrowsTheSettingsMessage(bool v3)
         {
-            BaseOrder order = v3 ? (BaseOrder)new Order_V3() : new Order();
-            order.KSCustomer_ID = YunjiFixture.Shop;
+            BaseOrder order = YunjiFixture.NewOrder(v3);
             yunji.SetAppKey("wrong-key");
             try
             {
@@ -43,7 +42,7 @@ namespace Yunji.Tests
             yunji.SetAppKey("wrong-key");
             try
             {
-                Assert.Equal(-1, (v3 ? (IGoods)new Goods_V3(YunjiFixture.Shop) : new Goods(YunjiFixture.Shop)).DownLoadGoods(null, null).Code);
+                Assert.Equal(-1, YunjiFixture.NewGoods(v3).DownLoadGoods(null, null).Code);
             }
             finally
             {
@@ -56,7 +55,7 @@ namespace Yunji.Tests
         public void DeliverySend_RefusesAnUnknownOrderAndAShippedOne(bool v3, string eOrderID)
         {
             string retailOrderID = YunjiFixture.DownloadOrders(v3, eOrderID);
-            IDelivery delivery = v3 ? (IDelivery)new Delivery_V3(YunjiFixture.Shop) : new Delivery(YunjiFixture.Shop);
+            IDelivery delivery = YunjiFixture.NewDelivery(v3);
             var info = new DeliveryInfo { RetailOrderID = retailOrderID, EOrderID = eOrderID, LogisticsID = "SF", ExpressNo = "SF200" };
 
             Assert.Equal("找不到符合的订单", Assert.Throws<Exception>(() => delivery.DeliverySend(new DeliveryInfo { RetailOrderID = "0", EOrderID = "NONE", LogisticsID = "SF", ExpressNo = "SF0" }, false)).Message);
@@ -71,7 +70,7 @@ namespace Yunji.Tests
         public void GetDecodePhone_ThrowsForAnUnknownNumber(bool v3)
         {
             IApiClient client = yunji.Client(v3);
-            string token = (string)Newtonsoft.Json.Linq.JObject.Parse(client.GetToken())["data"]["token"];
+            string token = YunjiFixture.Token(client);
 
             Assert.Throws<Exception>(() => client.GetDecodePhone(token, JsonConvert.SerializeObject(new { orderNo = "00000000" })));
         }

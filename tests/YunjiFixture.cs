@@ -73,11 +73,31 @@ namespace Yunji.Tests
             return HostData.Rows(table).Single(r => HostData.Is(r, column, value));
         }
 
-        public static string DownloadOrders(bool v3, string eOrderID)
+        public static BaseOrder NewOrder(bool v3)
         {
             BaseOrder order = v3 ? (BaseOrder)new Order_V3() : new Order();
             order.KSCustomer_ID = Shop;
-            order.Download(null, null, null);
+            return order;
+        }
+
+        public static IGoods NewGoods(bool v3)
+        {
+            return v3 ? (IGoods)new Goods_V3(Shop) : new Goods(Shop);
+        }
+
+        public static IDelivery NewDelivery(bool v3)
+        {
+            return v3 ? (IDelivery)new Delivery_V3(Shop) : new Delivery(Shop);
+        }
+
+        public static string Token(IApiClient client)
+        {
+            return (string)JObject.Parse(client.GetToken())["data"]["token"];
+        }
+
+        public static string DownloadOrders(bool v3, string eOrderID)
+        {
+            NewOrder(v3).Download(null, null, null);
             return Stored("KS2_RetailOrder", "EOrderID", eOrderID)["RetailOrderID"].ToString();
         }
 
