@@ -274,7 +274,7 @@ namespace Torvoza.Kingshop.Api.Yunji
                         {
                             wc.Headers.Add("token", Token);
                         }
-                        byte[] bytes = System.Text.Encoding.ASCII.GetBytes(body);
+                        byte[] bytes = System.Text.Encoding.UTF8.GetBytes(body);
 
                         System.Net.ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(RemoteCertificateValidate);
 

@@ -280,7 +280,7 @@ namespace Torvoza.Kingshop.Api.Yunji
                         {
                             wc.Headers.Add("token", Token);
                         }
-                        byte[] bytes = System.Text.Encoding.ASCII.GetBytes(body);
+                        byte[] bytes = System.Text.Encoding.UTF8.GetBytes(body);
 
                         System.Net.ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(RemoteCertificateValidate);
                         System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;

@@ -169,7 +169,8 @@ class Shop
         foreach (JsonNode entry in body[pop ? "shipments" : "items"].AsArray())
         {
             string id = Text(entry["trade_order_detail_id"]);
-            string message = !lines.Contains(id) ? "订单明细不存在" : shippedLines.ContainsKey(id) ? "订单明细已发货" : null;
+            string message = !lines.Contains(id) ? "订单明细不存在" : shippedLines.ContainsKey(id) ? "订单明细已发货"
+                : !data["carriers"].AsArray().Select(Text).Contains(Text(entry[pop ? "express_code" : "express_name"])) ? "物流公司不存在" : null;
             if (message == null) shippedLines[id] = Text(entry["express_no"]);
             results.Add(new JsonObject { ["trade_order_detail_id"] = id, ["is_success"] = message == null, ["message"] = message ?? "发货成功" });
         }
