@@ -140,7 +140,7 @@ namespace Torvoza.Kingshop.Api.Yunji
             string method = "items.shelf.status.update";
             string jsonPost = JsonConvert.SerializeObject(new
             {
-                item_ids = item_ids, //是	Array	需要修改的商品id列表，如["49500",”49440”]
+                item_ids = item_ids.Split(','), //是	Array	需要修改的商品id列表，如["49500",”49440”]
                 type = type //是	String	要修改为的商品状态：down：下架 up：上架
             });
 

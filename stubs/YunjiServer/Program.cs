@@ -155,7 +155,7 @@ class Shop
 
     private JsonObject UpdateShelfStatus(JsonObject body)
     {
-        var ids = body["item_ids"] is JsonArray array ? array.Select(Text) : Text(body["item_ids"]).Split(',');
+        var ids = (body["item_ids"] as JsonArray ?? throw new Refused("2002", "item_ids必须是数组")).Select(Text);
         var items = ids.Select(id => Items.FirstOrDefault(i => Text(i["item_id"]) == id) ?? throw new Refused("3002", "商品不存在:" + id)).ToList();
         foreach (JsonObject item in items) item["status"] = Text(body["type"]) == "down" ? 2 : 1;
         return new JsonObject();
