@@ -180,6 +180,7 @@ namespace Torvoza.Kingshop.Api.Yunji
                 {
                     throw new Exception("请检查平台设置的线上渠道编号、AppKey、AppSecret是否有效!");
                 }
+                throw;
             }
         }
 

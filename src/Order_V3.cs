@@ -136,6 +136,7 @@ namespace Torvoza.Kingshop.Api.Yunji
                 {
                     throw new Exception("请检查平台设置的AppKey、AppSecret、SessionKey是否有效!");
                 }
+                throw;
             }
         }
 
@@ -181,7 +182,7 @@ namespace Torvoza.Kingshop.Api.Yunji
             {
                 //插入间隔日志
                 Log.Instance.SaveLog("云集:下载实时订单出错(" + System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + ")", "下载异常:" + ex.ToString());
-                // Unlike Download, every error here is logged and then passed on to the caller.
+                // As in Download, every error here is logged and then passed on to the caller.
                 throw ex;
             }
         }

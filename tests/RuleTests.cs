@@ -36,6 +36,22 @@ namespace Yunji.Tests
         }
 
         [Theory, InlineData(false), InlineData(true)]
+        public void Download_PassesOnAnErrorThatIsNotAnAuthenticationFailure(bool v3)
+        {
+            DataRow platform = YunjiFixture.Stored("KS2_Platform", "PlatformID", "33");
+            string url = (string)platform["ApiUrl"];
+            platform["ApiUrl"] = url + "nowhere/";
+            try
+            {
+                Assert.ThrowsAny<Exception>(() => YunjiFixture.NewOrder(v3).Download(null, null, null));
+            }
+            finally
+            {
+                platform["ApiUrl"] = url;
+            }
+        }
+
+        [Theory, InlineData(false), InlineData(true)]
         public void DownLoadGoods_OnAFailureAnswer_GivesMinusOneAndSavesNothing(bool v3)
         {
             string before = JsonConvert.SerializeObject(HostData.Rows("KS2_OnlineGoods").Select(r => r.ItemArray));
