@@ -720,7 +720,7 @@ namespace Torvoza.Kingshop.Api.Yunji
                 goodsInfo.subtract = ConvertService.ConvertToString(item["subtract"]);
                 goodsInfo.yunji_currency = ConvertService.ConvertToString(item["yunji_currency"]);
                 goodsInfo.logistic_price = ConvertService.ConvertToDecimal(item["logistic_price"]);
-                goodsInfo.tax_price = ConvertService.ConvertToString(item["tax_pricee"]);
+                goodsInfo.tax_price = ConvertService.ConvertToString(item["tax_price"]);
                 goodsInfo.correct_price = ConvertService.ConvertToString(item["correct_price"]);
                 info.goodsList.Add(goodsInfo);
             }

@@ -610,7 +610,7 @@ namespace Torvoza.Kingshop.Api.Yunji
                 goods.subtract = ConvertService.ConvertToString(jtSku["subtract"]);
                 goods.yunji_currency = ConvertService.ConvertToString(jtSku["yunji_currency"]);
                 goods.logistic_price = ConvertService.ConvertToDecimal(jtSku["logistic_price"]);
-                goods.tax_price = ConvertService.ConvertToString(jtSku["tax_pricee"]);
+                goods.tax_price = ConvertService.ConvertToString(jtSku["tax_price"]);
                 goods.correct_price = ConvertService.ConvertToString(jtSku["correct_price"]);
                 info.goodsList.Add(goods);
             }
