@@ -28,7 +28,7 @@ namespace Torvoza.Kingshop.Api.Yunji
         /// 正式api
         /// </summary>
         private readonly string APIURL = "https://op.yunjiglobal.com/opgateway/api/openapi/";
-        private readonly string APIURL_DecodePhone = "http://esb.yunjiglobal.com/";
+        private readonly string APIURL_DecodePhone = "https://esb.yunjiglobal.com/";
 
         private string newApiUrl = "";
 

@@ -23,12 +23,14 @@ namespace Yunji.Tests
 {
     /// <summary>
     /// Starts the built Yunji stand-in on a free loopback port with tests/shop.json, points the default proxy at it
-    /// (the clients' fixed phone-decoding address) and fills the host stand-in with tests/kingshop.json.
+    /// (the clients' fixed phone-decoding address), has Mono trust its certificate from a store of its own and fills
+    /// the host stand-in with tests/kingshop.json.
     /// </summary>
     public class YunjiFixture : IDisposable
     {
         public const string Shop = "T01";
         private readonly Process server;
+        private readonly string trust = Path.Combine(Path.GetTempPath(), "yunji-tests-" + Guid.NewGuid().ToString("N"));
 
         public YunjiFixture()
         {
@@ -39,8 +41,10 @@ namespace Yunji.Tests
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
 
-            var start = new ProcessStartInfo("dotnet", string.Format("\"{0}\" --urls http://127.0.0.1:{1} \"{2}\"",
-                Path.Combine(root, "stubs/YunjiServer/bin/Debug/net10.0/YunjiServer.dll"), port, Path.Combine(root, "tests/shop.json"))) { UseShellExecute = false };
+            Directory.CreateDirectory(trust);
+            string pem = Path.Combine(trust, "yunji.pem");
+            var start = new ProcessStartInfo("dotnet", string.Format("\"{0}\" --urls http://127.0.0.1:{1} --cert \"{2}\" \"{3}\"",
+                Path.Combine(root, "stubs/YunjiServer/bin/Debug/net10.0/YunjiServer.dll"), port, pem, Path.Combine(root, "tests/shop.json"))) { UseShellExecute = false };
             start.EnvironmentVariables["Logging__LogLevel__Default"] = "Warning";
             server = Process.Start(start);
             for (int i = 0; ; i++)
@@ -49,6 +53,11 @@ namespace Yunji.Tests
                 catch (SocketException) when (i < 150) { Thread.Sleep(200); }
             }
 
+            // Mono takes its user trust store from XDG_CONFIG_HOME when the first TLS connection is made.
+            var sync = new ProcessStartInfo("cert-sync", "--user --quiet \"" + pem + "\"") { UseShellExecute = false };
+            sync.EnvironmentVariables["XDG_CONFIG_HOME"] = trust;
+            using (Process certSync = Process.Start(sync)) certSync.WaitForExit();
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", trust);
             WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + port);
             HostData.Data = JsonConvert.DeserializeObject<DataSet>(File.ReadAllText(Path.Combine(root, "tests/kingshop.json")).Replace("{port}", port.ToString()));
         }
@@ -110,6 +119,7 @@ namespace Yunji.Tests
         {
             server.Kill();
             server.WaitForExit();
+            Directory.Delete(trust, true);
         }
     }
 

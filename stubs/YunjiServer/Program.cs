@@ -1,17 +1,28 @@
 // Stand-in for Yunji's open platform: the open-API gateway and the phone-decoding service, over one shop's state
 // loaded at start from the JSON file named on the command line and kept in memory.
-//   dotnet YunjiServer.dll --urls http://127.0.0.1:8090 shop.json
+// The phone-decoding service answers only HTTPS, reached through this program as the clients' proxy (Tunnel.cs);
+// --cert names the file that keeps its certificate, to be trusted.
+//   dotnet YunjiServer.dll --urls http://127.0.0.1:8090 --cert /tmp/yunji.pem shop.json
+using System.Security.Cryptography.X509Certificates;
 using System.Text.Json.Nodes;
 
 var dataFile = args.LastOrDefault(a => a.EndsWith(".json")) ?? Path.Combine(AppContext.BaseDirectory, "shop.json");
 var shop = new Shop(JsonNode.Parse(File.ReadAllText(dataFile)).AsObject(), DateTime.Now);
 
-var app = WebApplication.CreateBuilder(args).Build();
+var builder = WebApplication.CreateBuilder(args);
+X509Certificate2 certificate = Tunnel.Certificate("esb.yunjiglobal.com", builder.Configuration["cert"]);
+builder.WebHost.ConfigureKestrel(kestrel => kestrel.ConfigureEndpointDefaults(listen => listen.Use(next => connection => Tunnel.Open(connection, next, certificate))));
+var app = builder.Build();
 app.MapPost("/opgateway/api/openapi/", (HttpRequest request) => Answer(request, body => shop.Gateway(request.Query, body)));
-app.MapPost("/esbcenter/api/thirdparty/login", (HttpRequest request) => Answer(request, shop.Login));
-app.MapPost("/esbcenter/api/thirdparty/queryPhoneList", (HttpRequest request) => Answer(request, body => shop.QueryPhones(request.Headers["token"], body, true)));
-app.MapPost("/esbcenter/api/thirdparty/queryPhone", (HttpRequest request) => Answer(request, body => shop.QueryPhones(request.Headers["token"], body, false)));
+app.MapPost("/esbcenter/api/thirdparty/login", (HttpRequest request) => Service(request, shop.Login));
+app.MapPost("/esbcenter/api/thirdparty/queryPhoneList", (HttpRequest request) => Service(request, body => shop.QueryPhones(request.Headers["token"], body, true)));
+app.MapPost("/esbcenter/api/thirdparty/queryPhone", (HttpRequest request) => Service(request, body => shop.QueryPhones(request.Headers["token"], body, false)));
 app.Run();
+
+static Task<IResult> Service(HttpRequest request, Func<JsonObject, JsonObject> handle)
+{
+    return Answer(request, body => request.IsHttps ? handle(body) : new JsonObject { ["code"] = "yunji-403", ["msg"] = "请使用HTTPS访问" });
+}
 
 static async Task<IResult> Answer(HttpRequest request, Func<JsonObject, JsonObject> handle)
 {
