@@ -84,12 +84,12 @@ namespace Torvoza.Kingshop.Api.Yunji
                     expressName = dataRow[0]["PlatformCode"].ToString();
                 }
 
-                List<object> OlderItemList = new List<object>();
+                List<object> OrderItemList = new List<object>();
 
                 #region Logic
                 foreach (System.Data.DataRow row in result.Tables[0].Rows)
                 {
-                    OlderItemList.Add(new
+                    OrderItemList.Add(new
                     {
                         trade_order_detail_id = ConvertService.ConvertToString(row["EOrderGoodsID"]),
                         barcode = ConvertService.ConvertToString(row["BarCode"]),
@@ -102,7 +102,7 @@ namespace Torvoza.Kingshop.Api.Yunji
                 string jsonPost = JsonConvert.SerializeObject(new
                 {
                     trade_order_id = info.EOrderID,
-                    items = OlderItemList
+                    items = OrderItemList
                 });
 
                 var postResult = apiClient.Delivery(jsonPost);
@@ -159,8 +159,8 @@ namespace Torvoza.Kingshop.Api.Yunji
                     LogisticsID = info.LogisticsID,
                     ExpressNo = info.ExpressNo
                 };
-                string logUrl = JsonConvert.SerializeObject(logData);
-                dalDelivery.InsertOrderStatusUploadLogAsync(info.EOrderID, isSucess, logUrl, rel);
+                string requestData = JsonConvert.SerializeObject(logData);
+                dalDelivery.InsertOrderStatusUploadLogAsync(info.EOrderID, isSucess, requestData, rel);
             }
 
             return myresult;

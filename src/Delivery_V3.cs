@@ -170,11 +170,11 @@ namespace Torvoza.Kingshop.Api.Yunji
             catch (Exception ex)
             {
                 bDeliver = false;
-                string sErrMsg = GoodsOrderResult;
+                string rawResult = GoodsOrderResult;
                 // The stored result becomes the exception text followed by the raw response, so
                 // the log row carries both.
                 GoodsOrderResult = ex.ToString();
-                GoodsOrderResult = GoodsOrderResult + "\n 返回数据:" + sErrMsg;
+                GoodsOrderResult = GoodsOrderResult + "\n 返回数据:" + rawResult;
                 Log.Instance.SaveLog("Yunji.DeliverySend", GoodsOrderResult);
                 throw;
             }

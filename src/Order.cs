@@ -292,14 +292,14 @@ namespace Torvoza.Kingshop.Api.Yunji
             // A token is fetched once per slice and status. It is only used for the phone-decoding
             // call. Its success code is "0", which differs from the order list's "000".
             string tokenInfo = apiClient.GetToken();
-            JObject jtOrderDetails = JsonConvert.DeserializeObject(tokenInfo) as JObject;
-            if (ConvertService.ConvertToString(jtOrderDetails["code"]) == "0")
+            JObject jtTokenInfo = JsonConvert.DeserializeObject(tokenInfo) as JObject;
+            if (ConvertService.ConvertToString(jtTokenInfo["code"]) == "0")
             {
-                token = ConvertService.ConvertToString(jtOrderDetails["data"]["token"]);
+                token = ConvertService.ConvertToString(jtTokenInfo["data"]["token"]);
             }
             else
             {
-                throw new Exception(ConvertService.ConvertToString(jtOrderDetails["msg"]));
+                throw new Exception(ConvertService.ConvertToString(jtTokenInfo["msg"]));
             }
             // Pages are requested from the last one down to page 1.
             while (totalPage > 0)
@@ -454,15 +454,15 @@ namespace Torvoza.Kingshop.Api.Yunji
                     if (ConvertService.ConvertToString(jtMobile["code"]) == "yunji-001")
                     {
                         var mobileOrderList = jtMobile["data"];
-                        foreach(var jtOrder1 in mobileOrderList)
+                        foreach(var jtMobileOrder in mobileOrderList)
                         {
                             // Each decoded entry goes to the first order whose masked mobile
                             // contains the returned orderNo. If none matches, that order keeps no
                             // plain number, and TransOrderToEntity falls back to the masked one.
-                            var thisorder = orderList.FirstOrDefault(i => !string.IsNullOrEmpty(i.receiver_mobile) && i.receiver_mobile.Contains(ConvertService.ConvertToString(jtOrder1["orderNo"])));
+                            var thisorder = orderList.FirstOrDefault(i => !string.IsNullOrEmpty(i.receiver_mobile) && i.receiver_mobile.Contains(ConvertService.ConvertToString(jtMobileOrder["orderNo"])));
                             if(thisorder != null)
                             {
-                                thisorder.receiver_mobileMingwen = ConvertService.ConvertToString(jtOrder1["mobile"]);
+                                thisorder.receiver_mobileMingwen = ConvertService.ConvertToString(jtMobileOrder["mobile"]);
 
                             }
 

@@ -199,15 +199,15 @@ namespace Torvoza.Kingshop.Api.Yunji
         {
             total = 0;
             //获取订单总数
-            int orderTo = GetOrderTotal(startTime, endTime, status);
+            int orderTotal = GetOrderTotal(startTime, endTime, status);
             // 获取总页数
             int pageTotal;
             int pageSize = 50;
             // 为避免刚好50的倍数而多一次查询,先计数
-            if (orderTo % pageSize == 0)
-                pageTotal = orderTo / pageSize;
+            if (orderTotal % pageSize == 0)
+                pageTotal = orderTotal / pageSize;
             else
-                pageTotal = orderTo / pageSize + 1;
+                pageTotal = orderTotal / pageSize + 1;
             List<YunjiOrderInfo> listOrder;
             //查询token
             string token = "";
@@ -239,7 +239,7 @@ namespace Torvoza.Kingshop.Api.Yunji
                 pageTotal--;
             }
             // 插入订单主表
-            if (orderTo > 0)
+            if (orderTotal > 0)
             {
                 _orderProcess.SaveByTemp(guid, this.KSCustomer_ID);
             }
@@ -256,15 +256,15 @@ namespace Torvoza.Kingshop.Api.Yunji
         {
             total = 0;
             //获取订单总数
-            int orderTo = GetRealTimeOrderTotal(startTime, endTime);
+            int orderTotal = GetRealTimeOrderTotal(startTime, endTime);
             // 获取总页数
             int pageTotal;
             int pageSize = 50;
             // 为避免刚好50的倍数而多一次查询,先计数
-            if (orderTo % pageSize == 0)
-                pageTotal = orderTo / pageSize;
+            if (orderTotal % pageSize == 0)
+                pageTotal = orderTotal / pageSize;
             else
-                pageTotal = orderTo / pageSize + 1;
+                pageTotal = orderTotal / pageSize + 1;
             // Same descending page walk as DownloadOnlineOrder. Each non-empty page is saved
             // straight away, with no temp table.
             while (pageTotal > 0)
