@@ -155,8 +155,7 @@ namespace Torvoza.Kingshop.Api.Yunji
         public string Delivery(string PostData)
         {
             string method = "pop.logistics.optional.send";
-            string result = CallApi(method, PostData);
-            return result;
+            return CallApi(method, PostData);
         }
 
         /// <summary>
@@ -193,12 +192,10 @@ namespace Torvoza.Kingshop.Api.Yunji
 
             string method = "esbcenter/api/thirdparty/queryPhone";
 
-            string b2cStrData = PostData;
-
             Dictionary<string, string> param = new Dictionary<string, string>();
-            param.Add("body", b2cStrData);
+            param.Add("body", PostData);
 
-            log.AppendLine("获取云集手机号码请求参数：" + b2cStrData);
+            log.AppendLine("获取云集手机号码请求参数：" + PostData);
             string rel = DoPost(APIURL_DecodePhone + method, param, null, Token);
 
             log.AppendLine("获取云集手机号码请求结果：" + rel);
@@ -346,8 +343,6 @@ namespace Torvoza.Kingshop.Api.Yunji
                 builder.Length--;
 
             }
-
-            string result = string.Empty;
 
             using (System.Net.WebClient wc = new System.Net.WebClient())
             {

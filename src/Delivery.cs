@@ -105,9 +105,8 @@ namespace Torvoza.Kingshop.Api.Yunji
                     items = OrderItemList
                 });
 
-                var postResult = apiClient.Delivery(jsonPost);
-                rel = postResult;
-                var resultObj = JsonConvert.DeserializeObject(postResult) as JObject;
+                rel = apiClient.Delivery(jsonPost);
+                var resultObj = JsonConvert.DeserializeObject(rel) as JObject;
                 if (ConvertService.ConvertToString(resultObj["flag"]) == "success"
                     && ConvertService.ConvertToString(resultObj["code"]) == "000")
                 {

@@ -120,13 +120,11 @@ namespace Torvoza.Kingshop.Api.Yunji
 
                 string postData = JsonConvert.SerializeObject(data);
                 //调信息接口
-                string result = apiClient.Delivery(postData);
-
                 // Kept before parsing so the raw response is still logged and stored when parsing
                 // or the checks below throw.
-                GoodsOrderResult = result;
+                GoodsOrderResult = apiClient.Delivery(postData);
 
-                JObject json = JsonConvert.DeserializeObject(result) as JObject;
+                JObject json = JsonConvert.DeserializeObject(GoodsOrderResult) as JObject;
                 // Both flag "success" and code "000" are needed. Even then, each line in "data"
                 // can still fail on its own.
                 if (ConvertService.ConvertToString(json["flag"]) == "success" && ConvertService.ConvertToString(json["code"]) == "000")

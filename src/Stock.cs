@@ -203,7 +203,7 @@ namespace Torvoza.Kingshop.Api.Yunji
               if (Convert.ToInt32(dr["WebQuantity"]) > 0)
               {
                 // The result is ignored, because AutoOnSale has already written its own log row.
-                bool isTrue = AutoOnSale(dr["KSCustomer_ID"].ToString(), dr["Barcode"].ToString(), dr["WebGoods_Name"].ToString(), dr["WebGoods_No"].ToString(), dr["WebGoodsNum"].ToString(), Convert.ToInt32(dr["WebQuantity"]), isAutoUpdate);
+                AutoOnSale(dr["KSCustomer_ID"].ToString(), dr["Barcode"].ToString(), dr["WebGoods_Name"].ToString(), dr["WebGoods_No"].ToString(), dr["WebGoodsNum"].ToString(), Convert.ToInt32(dr["WebQuantity"]), isAutoUpdate);
               }
         
               progress = progress + singleOnSaleProgress;
